@@ -344,8 +344,8 @@ namespace MileTo
                 return BuildNxDomain(query);
             }
             RaiseDns(privacyOn ? "ALLOW-" + ingress : "PASS-" + ingress, domain);
-            string first = privacyOn ? "94.140.14.14" : gateway;
-            string second = privacyOn ? "94.140.15.15" : "1.1.1.1";
+            string first = privacyOn ? ConfigStore.PrivacyDns1 : gateway;
+            string second = privacyOn ? ConfigStore.PrivacyDns2 : ConfigStore.FallbackDns;
             return ForwardUdp(query, first, second);
         }
 
@@ -433,8 +433,8 @@ namespace MileTo
                             else
                             {
                                 RaiseDns(privacyOn ? "ALLOW-TCP" : "PASS-TCP", domain);
-                                string first = privacyOn ? "94.140.14.14" : gateway;
-                                string second = privacyOn ? "94.140.15.15" : "1.1.1.1";
+                                string first = privacyOn ? ConfigStore.PrivacyDns1 : gateway;
+                                string second = privacyOn ? ConfigStore.PrivacyDns2 : ConfigStore.FallbackDns;
                                 response = ForwardTcp(query, first, second);
                             }
                             // Responses longer than 65535 bytes would not fit the two-byte prefix.
