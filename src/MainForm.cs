@@ -129,6 +129,7 @@ namespace MileTo
             modeBox = Choice("mode", 685, 110, "NORMAL", "DISCOVERY", "PRIVACY", "HARDCORE");
             Place(new Label(), "autonomy_label", 805, 58, 85, 22).Text = "AUTONOMY";
             autonomyBox = Choice("autonomy", 890, 130, "CONSERVATIVE", "BALANCED", "AGGRESSIVE");
+            autonomyBox.SelectedItem = "BALANCED";
 
             Command("save", 20, 90, 170, delegate { SaveTarget(); });
             RadioButton tvOnly = Place(new RadioButton(), "tv_only", 205, 96, 105, 24);
@@ -143,7 +144,7 @@ namespace MileTo
             address.Font = new Font(Font, FontStyle.Bold);
 
             Command("on", 20, 132, 190, delegate { TurnOn(); });
-            Command("off", 220, 132, 160, delegate { dns.SetPrivacy(false); monitor.Stop(); Relabel(); UpdateStatus(); });
+            Command("off", 220, 132, 160, delegate { dns.SetPrivacy(false); monitor.Stop(); Relabel(); });
             scanButton = Place(new Button(), "scan", 390, 132, 200, 34);
             scanButton.Click += delegate { ToggleScan(); };
             autoScan = Caption(new CheckBox(), "auto", 605, 132, 420);
@@ -203,7 +204,7 @@ namespace MileTo
             ComboBox box = Place(new ComboBox(), name, x, 52, w, 28);
             box.DropDownStyle = ComboBoxStyle.DropDownList;
             box.Items.AddRange(items);
-            box.SelectedIndex = name == "autonomy" ? 1 : 0;
+            box.SelectedIndex = 0;
             return box;
         }
 
@@ -303,18 +304,20 @@ namespace MileTo
             e.Source = "ENGINE";
             e.DeviceIp = Target;
             e.Action = action;
-            // Error events carry an exception name in place of a domain, and are only listed.
-            if (action.StartsWith("BLOCK") || action.StartsWith("ALLOW") || action.StartsWith("PASS"))
+            // Error events carry an exception name in place of a domain: they are only listed.
+            if (!action.StartsWith("BLOCK") && !action.StartsWith("ALLOW") && !action.StartsWith("PASS"))
             {
-                bool adWindow = DateTime.Now < brain.AdWindowUntil;
-                DomainIntel d = brain.Observe(domain, adWindow, "DNS " + action);
-                e.Classification = d.Classification;
-                e.Confidence = d.Confidence;
-                if (!d.AutoBlocked && brain.ShouldAutoBlock(domain)) brain.MarkAutoBlocked(domain);
-                else if (brain.ShouldAutoRollback(domain)) brain.MarkRolledBack(domain);
-                if (action.StartsWith("BLOCK"))
-                    rescue.ObserveBlockedAd(domain, d.Confidence, Target, adWindow, rules.IsHighAd(domain) || advertisers.IsBlocked(domain), adRescue.Checked);
+                AddRow(e).Tag = null;
+                return;
             }
+            bool adWindow = DateTime.Now < brain.AdWindowUntil;
+            DomainIntel d = brain.Observe(domain, adWindow, "DNS " + action);
+            e.Classification = d.Classification;
+            e.Confidence = d.Confidence;
+            if (!d.AutoBlocked && brain.ShouldAutoBlock(domain)) brain.MarkAutoBlocked(domain);
+            else if (brain.ShouldAutoRollback(domain)) brain.MarkRolledBack(domain);
+            if (action.StartsWith("BLOCK"))
+                rescue.ObserveBlockedAd(domain, d.Confidence, Target, adWindow, rules.IsHighAd(domain) || advertisers.IsBlocked(domain), adRescue.Checked);
             memory.SaveEvent(e, brain.DeviceName);
             AddRow(e);
         }

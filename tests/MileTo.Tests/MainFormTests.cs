@@ -124,7 +124,7 @@ namespace MileTo.Tests
             });
             Click("ad_now");
             Assert.True(new DomainRules().IsCustomBlocked("cdn.adpartner.example"));
-            Assert.True(new AdvertiserRuleStore().IsBlocked("www.adpartner.example"));
+            Assert.Equal(3, DnsWire.Rcode(DnsWire.Udp(DnsWire.Query(3, "www.adpartner.example"))));
             Assert.Equal(3, DnsWire.Rcode(DnsWire.Udp(DnsWire.Query(2, "cdn.adpartner.example"))));
             Assert.True(ShowsRow("RESCUE CUT", "manual ad rescue | quarantined 1 ad endpoint(s)"));
 
