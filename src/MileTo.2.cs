@@ -345,10 +345,12 @@ namespace MileTo
             string[] adWords = new string[] { "ad.", ".ad.", "ads.", ".ads.", "advert", "doubleclick", "syndication", "sponsor", "promoted", "adserver", "adservice" };
             string[] trackerWords = new string[] { "telemetry", "analytics", "measurement", "metrics", "beacon", "pixel", ".logs.", "log.", "tracking", "tracker" };
             // All words are tested with no break. If a name matches both lists, TELEMETRY wins
-            // because the tracker loop runs second.
+            // because the tracker loop runs second. A word ending in a dot is a whole label, so
+            // "ad." matches ad.example.com but not download.example.com.
+            string dotted = "." + lower;
             foreach (string w in adWords)
             {
-                if (lower.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (dotted.IndexOf(w.EndsWith(".") ? "." + w.TrimStart('.') : w, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     classification = "SUSPECT";
                     score = Math.Max(score, 68);
@@ -356,7 +358,7 @@ namespace MileTo
             }
             foreach (string w in trackerWords)
             {
-                if (lower.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (dotted.IndexOf(w.EndsWith(".") ? "." + w.TrimStart('.') : w, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     classification = "TELEMETRY";
                     score = Math.Max(score, 70);
@@ -434,8 +436,8 @@ namespace MileTo
                     catch (WebException webEx)
                     {
                         // Some 3xx answers arrive as a WebException carrying the response, so
-                        // redirects are also followed from here.
-                        HttpWebResponse wrr = webEx.Response as HttpWebResponse;
+                        // redirects are also followed from here. The finally closes it.
+                        HttpWebResponse wrr = resp = webEx.Response as HttpWebResponse;
                         if (wrr != null && (int)wrr.StatusCode >= 300 && (int)wrr.StatusCode < 400)
                         {
                             string location = wrr.Headers["Location"];

@@ -179,7 +179,9 @@ namespace MileTo
             udp.Client.ExclusiveAddressUse = true;
             udp.Client.Bind(new IPEndPoint(IPAddress.Any, 53));
             tcp = new TcpListener(IPAddress.Any, 53);
-            tcp.Start();
+            // If TCP fails, the bound UDP socket is released so that a later Start can bind again.
+            try { tcp.Start(); }
+            catch { udp.Close(); udp = null; throw; }
             running = true;
             udpThread = new Thread(UdpLoop); udpThread.IsBackground = true; udpThread.Name = "Guardian UDP DNS"; udpThread.Start();
             tcpThread = new Thread(TcpLoop); tcpThread.IsBackground = true; tcpThread.Name = "Guardian TCP DNS"; tcpThread.Start();
@@ -191,9 +193,13 @@ namespace MileTo
             // Clearing the flag first lets the receive loops treat the exceptions caused by
             // closing the sockets as a signal to exit.
             running = false;
-            try { if (udp != null) udp.Close(); } catch { }
-            try { if (tcp != null) tcp.Stop(); } catch { }
-            udp = null; tcp = null;
+            // The send lock keeps the socket from closing under a send already past its re-check.
+            lock (udpSendLock)
+            {
+                try { if (udp != null) udp.Close(); } catch { }
+                try { if (tcp != null) tcp.Stop(); } catch { }
+                udp = null; tcp = null;
+            }
             lock (claimLock) recentClaims.Clear();
             lock (rescueLock) rescueBlocks.Clear();
             WriteLog("SYSTEM", "ENGINE_STOP", "");
@@ -407,6 +413,8 @@ namespace MileTo
                 // SAFETY: TCP DNS must never answer or consume a LAN device
                 // that is outside the selected scope.
                 if (!IsAllowedClient(source)) return;
+                // An idle connection, or one still open after Stop, ends when a read times out.
+                client.ReceiveTimeout = 10000;
                 try
                 {
                     using (NetworkStream stream = client.GetStream())

@@ -59,7 +59,7 @@ namespace MileTo
         }
 
         [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
-        private static extern int sqlite3_open(string filename, out IntPtr db);
+        private static extern int sqlite3_open([MarshalAs(UnmanagedType.LPUTF8Str)] string filename, out IntPtr db);
 
         [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         private static extern int sqlite3_exec(IntPtr db, string sql, SQLiteCallback callback, IntPtr arg, out IntPtr errmsg);

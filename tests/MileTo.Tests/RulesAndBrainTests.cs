@@ -131,6 +131,8 @@ namespace MileTo.Tests
             GuardianBrain normal = Brain("NORMAL", "BALANCED"), privacy = Brain("PRIVACY", "BALANCED"), hardcore = Brain("HARDCORE", "BALANCED"), discovery = Brain("DISCOVERY", "AGGRESSIVE");
             Assert.False(normal.ShouldBlock("metrics.example.com"));
             Assert.True(hardcore.ShouldBlock("metrics.example.com"));
+            Assert.True(hardcore.ShouldBlock("ad.example.com"));
+            Assert.False(hardcore.ShouldBlock("download.example.com") || hardcore.ShouldBlock("blog.example.com"));
             Assert.False(privacy.ShouldBlock("metrics.example.com"));
             Hits(privacy, "metrics.example.com", 1, 0);
             Hits(normal, "metrics.example.com", 1, 0);
