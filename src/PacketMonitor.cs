@@ -81,9 +81,10 @@ public class PacketMonitor {
         captureProcess.ErrorDataReceived += OnLine;
         if (!captureProcess.Start())
             throw new InvalidOperationException("Could not start pktmon.");
+        // Set before reading starts, so the first lines are not dropped as if after a Stop.
+        running = true;
         captureProcess.BeginOutputReadLine();
         captureProcess.BeginErrorReadLine();
-        running = true;
     }
 
     public void Stop() {
