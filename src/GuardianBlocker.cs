@@ -92,7 +92,7 @@ namespace MileTo
             try
             {
                 // A missing resource yields a null stream and the badge simply stays blank.
-                string resource = "MileTo.Step" + step.ToString() + ".png";
+                string resource = "MileTo.Step" + step + ".png";
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
                 {
                     if (stream != null)
@@ -142,12 +142,12 @@ namespace MileTo
                 // Rows for DNS responses carry this placeholder instead of a domain and cannot be
                 // blocked.
                 if (ev.Domain == "(DNS response)") continue;
-                string whois = ev.Domain == null ? "" : ev.Domain.Trim();
+                string domain = ev.Domain == null ? "" : ev.Domain.Trim();
                 // Empty domains and repeats are skipped, and the comparison ignores case, so
                 // "Ads.example" and "ads.example" produce a single row; the first event seen
                 // supplies the classification shown.
-                if (whois.Length == 0 || !uniqueDomains.Add(whois)) continue;
-                list.Items.Add((ev.Classification + " " + ev.Confidence + "%").PadRight(24) + " | " + whois);
+                if (domain.Length == 0 || !uniqueDomains.Add(domain)) continue;
+                list.Items.Add((ev.Classification + " " + ev.Confidence + "%").PadRight(24) + " | " + domain);
             }
             Controls.Add(list);
 
@@ -193,14 +193,14 @@ namespace MileTo
                 SelectedDomains.Clear();
                 foreach (object item in list.SelectedItems)
                 {
-                    string whois = item == null ? "" : item.ToString();
-                    int separator = whois.IndexOf('|');
+                    string row = item == null ? "" : item.ToString();
+                    int separator = row.IndexOf('|');
                     if (separator >= 0)
                     {
                         // The display text is "classification confidence% | domain", so everything
                         // after the first '|' is the domain; the prefix is padded to 24 characters
                         // so the domains line up in the monospaced list.
-                        string domain = whois.Substring(separator + 1).Trim();
+                        string domain = row.Substring(separator + 1).Trim();
                         if (domain.Length > 0 && !SelectedDomains.Contains(domain)) SelectedDomains.Add(domain);
                     }
                 }

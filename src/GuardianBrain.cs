@@ -15,10 +15,6 @@ namespace MileTo
     // Device-local knowledge prevents one phone from poisoning another device.
     public class GuardianBrain
     {
-        /// <summary>
-        /// Holds domains in cleaned form without the device prefix, so it is keyed differently from
-        /// stats.
-        /// </summary>
         private readonly DomainRules rules;
         private readonly GuardianMemory memory;
         /// <summary>
@@ -26,6 +22,10 @@ namespace MileTo
         /// device.
         /// </summary>
         private readonly ConcurrentDictionary<string, DomainIntel> stats = new ConcurrentDictionary<string, DomainIntel>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Holds domains in cleaned form without the device prefix, so it is keyed differently from
+        /// stats.
+        /// </summary>
         private readonly HashSet<string> autoBlocked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         public string DeviceName = "Protected Device";
         public string Mode = "NORMAL";
@@ -437,10 +437,10 @@ namespace MileTo
                     {
                         // Some 3xx answers arrive as a WebException carrying the response, so
                         // redirects are also followed from here. The finally closes it.
-                        HttpWebResponse wrr = resp = webEx.Response as HttpWebResponse;
-                        if (wrr != null && (int)wrr.StatusCode >= 300 && (int)wrr.StatusCode < 400)
+                        resp = webEx.Response as HttpWebResponse;
+                        if (resp != null && (int)resp.StatusCode >= 300 && (int)resp.StatusCode < 400)
                         {
-                            string location = wrr.Headers["Location"];
+                            string location = resp.Headers["Location"];
                             if (!string.IsNullOrWhiteSpace(location)) { current = new Uri(uri, location).ToString(); continue; }
                         }
                         break;
@@ -795,7 +795,7 @@ namespace MileTo
         private static bool LooksLikeIpv4(string value)
         {
             IPAddress parsed;
-            return IPAddress.TryParse(value, out parsed) && parsed.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork;
+            return IPAddress.TryParse(value, out parsed) && parsed.AddressFamily == AddressFamily.InterNetwork;
         }
     }
 

@@ -125,7 +125,7 @@ namespace MileTo
         public void SaveEvent(TrafficEvent e, string device)
         {
             if (e == null) return;
-            if (e.Domain == "(DNS response)") return; // no indexar respuestas DNS
+            if (e.Domain == "(DNS response)") return; // DNS responses are not indexed
             if (SqliteAvailable)
             {
                 try
